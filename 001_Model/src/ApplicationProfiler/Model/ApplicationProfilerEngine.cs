@@ -84,7 +84,7 @@ namespace ApplicationProfiler.Model
         public void StartAnalysis()
         {            
             Storage storage = new Storage();
-            Session s = new Session();
+            Session s = new Session(_analyzedApplication, storage);
 
             // The fields are assigned only after Start returns, so a failed start keeps the
             // earlier session and storage.

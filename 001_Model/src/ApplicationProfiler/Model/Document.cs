@@ -18,13 +18,6 @@ namespace ApplicationProfiler.Model
         public string StartIn;
     }
 
-    public enum ProfilingFinishedAs
-    { 
-        ProcessClosedManually,
-        ProcessClosedAutomatically,
-        ProcessKilledAfterTimeout
-    }
-
     /// <summary>
     /// Maps each outcome to a status line; a manual close maps to an empty string, which stops
     /// FinishedAsStr from writing any text.
@@ -163,6 +156,8 @@ namespace ApplicationProfiler.Model
 
         public View ConstructView(Options options)
         {
+            options.RootApplication = RootApplication;
+            options.ProfilingStatistics = ProfilingStatistics;
             return new View(this, options);
         }
 
@@ -185,6 +180,7 @@ namespace ApplicationProfiler.Model
         public ProfilingStatistics ProfilingStatistics
         { 
             get{ return _profilingStatistics;} 
+            set{ _profilingStatistics = value;}
         }
 
         public Storage ProfilingResults
