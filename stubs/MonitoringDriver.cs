@@ -40,7 +40,7 @@ namespace ApplicationProfiler.Data
         }
 
         /// <summary>
-        /// Folders map to null, files to their write time and length.
+        /// Folders map to null, so only new ones count; files map to their write time and length.
         /// </summary>
         static Dictionary<string, string> SnapshotFiles()
         {

@@ -20,7 +20,7 @@ namespace ApplicationProfiler.Data
     {
         readonly AnalyzedApplication _application;
         readonly Storage _storage;
-        readonly List<Process> _processes = new List<Process>();
+        Process _process;
         MonitoringDriver _driver;
 
         public Session(AnalyzedApplication application, Storage storage)
@@ -37,33 +37,25 @@ namespace ApplicationProfiler.Data
             ProcessStartInfo info = new ProcessStartInfo(_application.PathToExecutable, _application.CommandLineArguments);
             info.WorkingDirectory = _application.WorkingDirectory;
             info.UseShellExecute = false;
-            Process process = Process.Start(info);
-            _processes.Add(process);
+            _process = Process.Start(info);
 
-            _application.Pid = process.Id;
+            _application.Pid = _process.Id;
             _storage.ProcessEvents.Add(new ProcessEvent { Path = _application.PathToExecutable, PathFull = System.IO.Path.GetFullPath(_application.PathToExecutable) });
         }
 
         public List<Executable> GetSessionInfo()
         {
             List<Executable> running = new List<Executable>();
-            foreach (Process process in _processes)
+            if (!_process.HasExited)
             {
-                if (!process.HasExited)
-                {
-                    running.Add(new Executable { Pid = process.Id, Path = process.StartInfo.FileName });
-                }
+                running.Add(new Executable { Pid = _process.Id, Path = _application.PathToExecutable });
             }
             return running;
         }
 
         public void Stop()
         {
-            if (_driver != null)
-            {
-                _driver.Stop(_storage);
-                _driver = null;
-            }
+            _driver.Stop(_storage);
         }
     }
 }
