@@ -23,6 +23,8 @@ namespace ApplicationProfiler.Tests
 
             Assert.Equal(ExistingFile, arguments.ExePath);
             Assert.Equal(config, arguments.FlexConfig);
+            arguments.FlexConfig = ExistingFile;
+            Assert.Equal(ExistingFile, arguments.FlexConfig);
             Assert.Equal(new[] { "-a", "b" }, arguments.Parameters);
             Assert.Equal(5, arguments.AutoCloseTimeout);
 
@@ -66,16 +68,25 @@ namespace ApplicationProfiler.Tests
             {
                 packageKey.SetValue("Staged Location", "C:\\ProgramData\\App-V\\" + package.ToUpper() + "\\" + version);
             }
+            // The package manifest lies in the version folder, beside Root.
+            string packageFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(packageFolder, "{" + package + "}", version));
+            File.WriteAllText(Path.Combine(packageFolder, "{" + package + "}", version, "AppxManifest.xml"), "<Package><Properties><DisplayName>Demo App</DisplayName></Properties></Package>");
             try
             {
-                AnalyzedApplication appV5 = AnalyzedApplication.Construct("S:\\" + package + "\\" + version + "\\Root\\VFS\\app.exe", "", "", true);
+                AnalyzedApplication appV5 = AnalyzedApplication.Construct(packageFolder + "\\{" + package + "}\\" + version + "\\Root\\VFS\\app.exe", "", "", true);
                 Assert.True(appV5.IsAppV_5);
                 Assert.Equal(package, appV5.AppV_5_GUID);
                 Assert.Equal(version.ToUpper(), appV5.AppV_5_Version);
+                Assert.Equal("Demo App", appV5.AppV_5_Name);
+
+                Assert.Equal(package, AnalyzedApplication.Construct("C:\\Software\\AppVPerfTest-3.4.2851.0\\{" + package + "}\\Root\\VFS\\javaw.exe", "", "", true).AppV_5_GUID);
+                Assert.Equal(package, AnalyzedApplication.Construct("{" + package + "}\\Root\\VFS\\Desktop_Google Chrome.lnk", "", "", true).AppV_5_GUID);
             }
             finally
             {
                 Registry.CurrentUser.DeleteSubKeyTree(key);
+                Directory.Delete(packageFolder, true);
             }
         }
 
@@ -112,6 +123,8 @@ namespace ApplicationProfiler.Tests
             {
                 document.Save(path);
                 Document loaded = Document.Load(path);
+                Assert.False(loaded.Dirty);
+                Assert.Equal(path, loaded.FileName);
 
                 Assert.Equal("-x", loaded.RootApplication.CommandLineArguments);
                 Assert.True(loaded.RootApplication.IsSymantecPackage);

@@ -149,9 +149,10 @@ namespace ApplicationProfiler.Model
                         // The two-segment form is tried first, so when both a package and a
                         // version folder come before Root, the first segment is taken as the
                         // package GUID.
+                        // A folder may be braced, and the first one may begin the path.
                         Match m = Regex.Match(
                             _pathToExecutable, 
-                            ".*\\\\([0-9A-Fa-f\\-]+)\\\\([0-9A-Fa-f\\-]+)\\\\Root\\\\.*", 
+                            "^(?:.*\\\\)?\\{?([0-9A-Fa-f\\-]+)\\}?\\\\\\{?([0-9A-Fa-f\\-]+)\\}?\\\\Root\\\\.*", 
                             RegexOptions.IgnoreCase);
                         if (m.Success)
                         {
@@ -160,7 +161,7 @@ namespace ApplicationProfiler.Model
                         else
                         {
                             // try parsing variant 2, 3
-                            Match m2 = Regex.Match(_pathToExecutable, ".*\\\\([0-9A-Fa-f\\-]+)\\\\Root\\\\.*", RegexOptions.IgnoreCase);
+                            Match m2 = Regex.Match(_pathToExecutable, "^(?:.*\\\\)?\\{?([0-9A-Fa-f\\-]+)\\}?\\\\Root\\\\.*", RegexOptions.IgnoreCase);
                             if (!m2.Success)
                             {
                                 throw new Exception("Cannot parse the package GUID");
@@ -171,8 +172,8 @@ namespace ApplicationProfiler.Model
                     try
                     {
                         // The Guid round trip accepts only the plain 36-character hyphenated form.
-                        // Braced forms or hex runs of the wrong length fail the comparison and
-                        // yield an empty string.
+                        // Hex runs of the wrong length fail the comparison and yield an empty
+                        // string; braces are left out of the match above.
                         Guid g = new Guid(packageGuid);
                         if (!g.ToString().Equals(packageGuid, StringComparison.OrdinalIgnoreCase))
                             throw new Exception();
@@ -288,8 +289,10 @@ namespace ApplicationProfiler.Model
                 //parse executable path according the following pattern "{d9e943ef-b606-4378-9b8a-4aca608402bd}\Root\VFS\ProgramFiles\Java\jre6\bin\javaw.exe"
                 //or in case of host services or state ful launching (when containerization launches several child applications during the whole life-cycle of the package)
                 //"{db88f59c-88b9-4453-a40b-c2dd731e691a}\{d0e9ae68-d70f-4fd6-9d56-19f638bed10f}\Root\VFS\ProgramFiles\Java\jre6\bin\javaw.exe"
-                string packageVersionSubstring = System.IO.Path.Combine(packageGuid, "Root");
-                int idx = PathToExecutable.IndexOf(packageVersionSubstring);
+                string packageVersionSubstring = "\\Root";
+                int idx = PathToExecutable.IndexOf(packageGuid);
+                if (idx != -1)
+                    idx = PathToExecutable.IndexOf(packageVersionSubstring + "\\", idx);
                 if (idx==-1)
                 {
                     return;

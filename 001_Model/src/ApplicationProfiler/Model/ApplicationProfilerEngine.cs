@@ -72,13 +72,13 @@ namespace ApplicationProfiler.Model
 
         public void StopAnalysis()
         {
-            // Errors from stopping are swallowed, and the session is not cleared when Stop throws.
+            // An error from stopping reaches the caller; the session is cleared either way.
             try {
                 if (_session!=null)
                     _session.Stop();
-
+            } finally {
                 this._session = null;
-            } catch (Exception){}
+            }
         }
 
         public void StartAnalysis()

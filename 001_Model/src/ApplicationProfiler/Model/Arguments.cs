@@ -145,9 +145,6 @@ namespace ApplicationProfiler.Model
             }
         }
 
-        /// <summary>
-        /// The setter ignores the value it is given and always stores an empty string.
-        /// </summary>
         public string FlexConfig
         {
             get
@@ -157,7 +154,7 @@ namespace ApplicationProfiler.Model
 
             set
             {
-                _flexConfig = "";
+                _flexConfig = value;
             }
         }
 

@@ -149,7 +149,10 @@ namespace ApplicationProfiler.Model
             {
                 using (XmlReader reader = XmlReader.Create(existingFileName))
                 {
-                    return (Document)s.Deserialize(reader);
+                    Document document = (Document)s.Deserialize(reader);
+                    document._dirty = false;
+                    document._fileName = existingFileName;
+                    return document;
                 }
             }
         }
@@ -169,7 +172,7 @@ namespace ApplicationProfiler.Model
                 return _rootApplication;
             }
 
-            // Any assignment marks the document dirty, including one made during deserialization.
+            // Any assignment marks the document dirty; Load clears the mark made during deserialization.
             set
             {
                 _rootApplication = value;
