@@ -70,8 +70,9 @@ namespace ApplicationProfiler.Tests
             }
             // The package manifest lies in the version folder, beside Root.
             string packageFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(packageFolder, "{" + package + "}", version));
-            File.WriteAllText(Path.Combine(packageFolder, "{" + package + "}", version, "AppxManifest.xml"), "<Package><Properties><DisplayName>Demo App</DisplayName></Properties></Package>");
+            string versionFolder = Path.Combine(packageFolder, "{" + package + "}", version);
+            Directory.CreateDirectory(versionFolder);
+            File.WriteAllText(Path.Combine(versionFolder, "AppxManifest.xml"), "<Package><Properties><DisplayName>Demo App</DisplayName></Properties></Package>");
             try
             {
                 AnalyzedApplication appV5 = AnalyzedApplication.Construct(packageFolder + "\\{" + package + "}\\" + version + "\\Root\\VFS\\app.exe", "", "", true);
