@@ -199,12 +199,12 @@ namespace ApplicationProfiler.Model
         { 
             get
             {
-                string packageGuid = "";
+                string packageName = "";
                 string versionGuid = "";
 
                 // Returns the version GUID from the registry, upper case, or an empty string if
                 // none is found.
-                ReadAppV_5_Properties(AppV_5_GUID, out packageGuid, out versionGuid);
+                ReadAppV_5_Properties(AppV_5_GUID, out packageName, out versionGuid);
                 
                 return versionGuid;
             }
@@ -218,12 +218,12 @@ namespace ApplicationProfiler.Model
         { 
             get
             {
-                string packageGuid = "";
+                string packageName = "";
                 string versionGuid = "";
 
-                ReadAppV_5_Properties(AppV_5_GUID, out packageGuid, out versionGuid);
+                ReadAppV_5_Properties(AppV_5_GUID, out packageName, out versionGuid);
 
-                return packageGuid;
+                return packageName;
             }
         }
 
