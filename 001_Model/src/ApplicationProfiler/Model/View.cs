@@ -83,7 +83,7 @@ namespace ApplicationProfiler.Model
             {
                 vellatroMetaLines.Add("packageName=" + name);
             }
-            if (ini.Process.AnalyzedProcessIsSymatecPackage)
+            if (ini.Process.AnalyzedProcessIsSymantecPackage)
             {
                 /* Symantec workspace virtualization profile, let's add the new meta data for it. */
                 vellatroMetaLines.Add("SwvPackageId=Auto");

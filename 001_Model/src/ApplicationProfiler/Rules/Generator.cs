@@ -40,7 +40,7 @@ namespace ApplicationProfiler.Rules
             ini.Process.AnalyzedProcessIsAppV5 = root.IsAppV_5;
             ini.Process.AnalyzedProcessIsAppV5_GUID = root.AppV_5_GUID;
             ini.Process.AnalyzedProcessIsAppV5_Name = root.AppV_5_Name;
-            ini.Process.AnalyzedProcessIsSymatecPackage = root.IsSymantecPackage;
+            ini.Process.AnalyzedProcessIsSymantecPackage = root.IsSymantecPackage;
             ini.Process.AdditionalText = options.AdditionalText;
             ini.Process.ProcessExitWarning = options.ProfilingStatistics.FinishedAsStr;
             ini.Process.UnattendedRun = options.ProfilingStatistics.WasAutomated;

@@ -24,7 +24,7 @@ namespace ApplicationProfiler.Rules
 
         public string AnalyzedProcessIsAppV5_Name = "";
 
-        public bool AnalyzedProcessIsSymatecPackage;
+        public bool AnalyzedProcessIsSymantecPackage;
 
         public string AdditionalText = "";
 
