@@ -7,18 +7,18 @@ namespace ApplicationProfiler.Model
     /// </summary>
     public class ApplicationProfilerArgumentOutOfRangeException : System.Exception
 	{
-        string _s="";
+        string _message="";
         
-        public ApplicationProfilerArgumentOutOfRangeException(string s)
+        public ApplicationProfilerArgumentOutOfRangeException(string message)
 		{
-            _s = s;
+            _message = message;
         }
 
 		public override string Message
 		{
 			get
 			{
-				return _s;
+				return _message;
 			}
 		}
 	}
