@@ -1,5 +1,3 @@
-using ApplicationProfiler.Model;
-
 namespace ApplicationProfiler.Model
 {
     /// <summary>
