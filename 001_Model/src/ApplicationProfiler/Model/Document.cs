@@ -143,11 +143,10 @@ namespace ApplicationProfiler.Model
         public static Document Load(string existingFileName)
         {
             XmlSerializer s = new XmlSerializer(typeof(Document));
-            // The FileStream only opens the file with read sharing; the XML is read by a second
-            // reader that opens the path again.
+            // The file is opened with read sharing, so others may read it meanwhile.
             using (FileStream fileStream = new FileStream(existingFileName, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                using (XmlReader reader = XmlReader.Create(existingFileName))
+                using (XmlReader reader = XmlReader.Create(fileStream))
                 {
                     Document document = (Document)s.Deserialize(reader);
                     document._dirty = false;
