@@ -8,7 +8,7 @@ namespace ApplicationProfiler.Exporter
     /// </summary>
     class Arguments
     {
-        string _zipPath = "";
+        string _flexConfigPath = "";
         string _icoPath = "";
         string _exePath = "";
         bool _shouldExportZip;
@@ -16,7 +16,7 @@ namespace ApplicationProfiler.Exporter
 
         public bool ShouldExportZip => _shouldExportZip;
         public bool ShouldExportIco => _shouldExportIco;
-        public string ZipPath => _zipPath;
+        public string FlexConfigPath => _flexConfigPath;
         public string IcoPath => _icoPath;
         public string ExePath => _exePath;
 
@@ -31,7 +31,7 @@ namespace ApplicationProfiler.Exporter
                 {
                     // A switch given last has no value, so args[i + 1] throws
                     // IndexOutOfRangeException, which Main reports like any other error.
-                    _zipPath = args[i + 1];
+                    _flexConfigPath = args[i + 1];
                     i = i + 2;
                     _shouldExportZip = true;
                     continue;

@@ -19,12 +19,12 @@ namespace ApplicationProfiler.Exporter
                 var arguments = new Arguments(args);
                 if (arguments.ShouldExportZip)
                 {
-                    var realPath = arguments.ZipPath;
+                    var flexConfigPath = arguments.FlexConfigPath;
                     // This is the engine's log file, passed via -f. It is deleted only on success,
                     // so the error message can point to it.
                     var tempPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-                    var zipPath = Path.Combine(Path.GetDirectoryName(realPath), Path.GetFileNameWithoutExtension(realPath) + ".zip");
-                    var commandLine = string.Format("-i \"{0}\" -s \"{1}\" -b- -l DEBUG -f \"{2}\" -C -P", realPath, zipPath, tempPath);
+                    var zipPath = Path.Combine(Path.GetDirectoryName(flexConfigPath), Path.GetFileNameWithoutExtension(flexConfigPath) + ".zip");
+                    var commandLine = string.Format("-i \"{0}\" -s \"{1}\" -b- -l DEBUG -f \"{2}\" -C -P", flexConfigPath, zipPath, tempPath);
                     var cb = new FlexCallback();
                     if (FlexEngineInterop.Process(commandLine, ref cb) != 0)
                     {
