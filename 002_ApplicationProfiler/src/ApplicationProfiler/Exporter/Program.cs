@@ -44,7 +44,7 @@ namespace ApplicationProfiler.Exporter
             }
             catch (Exception E)
             {
-                MessageBox.Show("" +
+                MessageBox.Show(
                     @"Cannot perform Flex export, error: " + E.Message + "\r\n" +
                     E.StackTrace);
                 // Argument errors land here too, so every failure shows the dialog and exits with
